@@ -545,7 +545,6 @@ namespace Elderix.Crystal.Control
 			collection.Add(new NameValuePair2("OLE DB Services", "-5"));
 			collection.Add(!string.IsNullOrEmpty(useColumnCollation) ? new NameValuePair2("Tag with column collation when possible", useColumnCollation) : new NameValuePair2("Tag with column collation when possible", "0"));
 			collection.Add(!string.IsNullOrEmpty(useDSNDefaultProperties) ? new NameValuePair2("Use DSN Default Properties", useDSNDefaultProperties) : new NameValuePair2("Use DSN Default Properties", "false"));
-			collection.Add(new NameValuePair2("Use Encryption for Data", "0"));
 			collection.Add(!string.IsNullOrEmpty(useEncryptionForData) ? new NameValuePair2("Use Encryption for Data", useEncryptionForData) : new NameValuePair2("Use Encryption for Data", "0"));
 
 			nvp.Add(new NameValuePair2("QE_LogonProperties", attribs));
@@ -560,7 +559,7 @@ namespace Elderix.Crystal.Control
 		{
 			// Including a dummy rpt file (which is compatible with all SAP versions) that we load asynchronously when the add-on starts.
 			// Otherwise there is an exception loading the Crystal runtime assemblies on opening reports in later versions of .NET runtime.
-			if (File.Exists("DummyCrystalForAssemblyLoad.rpt"))
+			if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DummyCrystalForAssemblyLoad.rpt")))
 			{
 				Task.Factory.StartNew(
 					() =>
