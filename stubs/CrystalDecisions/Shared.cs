@@ -8,12 +8,10 @@ namespace CrystalDecisions.Shared
     public enum ParameterValueKind
     {
         NumberParameter,
-        CurrencyParameter,
         BooleanParameter,
         DateParameter,
         StringParameter,
-        DateTimeParameter,
-        TimeParameter
+        DateTimeParameter
     }
 
     public enum ReportObjectKind
@@ -53,7 +51,7 @@ namespace CrystalDecisions.Shared
             Value = value;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
         public object Value { get; set; }
     }
 
