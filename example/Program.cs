@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CrystalDecisions.CrystalReports.Engine;
+using CrystalDecisions.Shared;
 using Elderix.Crystal.Control;
 using Elderix.Crystal.Model;
 
@@ -31,25 +32,25 @@ namespace Elderix.Crystal.Example
                 };
                 CrystalReportController.CheckAndReplaceTranslationKeyWordsIfNeeded(report, translations, 9);
 
-                foreach (var document in new[] { report }.Concat(report.Subreports))
+                foreach (var document in new[] { report }.Concat(report.Subreports.Cast<ReportDocument>()))
                 {
-                    foreach (var formula in document.DataDefinition.FormulaFields)
+                    foreach (FormulaFieldDefinition formula in document.DataDefinition.FormulaFields)
                     {
                         Console.WriteLine($"Formula {formula.Name}: {formula.Text}");
                     }
-                    foreach (TextObject text in document.ReportDefinition.ReportObjects)
+                    foreach (var text in document.ReportDefinition.ReportObjects.OfType<TextObject>())
                     {
                         Console.WriteLine($"Text: {text.Text}");
                     }
-                    foreach (var table in document.Database.Tables)
+                    foreach (Table table in document.Database.Tables)
                     {
                         var connection = table.LogOnInfo.ConnectionInfo;
                         Console.WriteLine($"Table {table.Name}: server {connection.ServerName}, database {connection.DatabaseName}, connection string {connection.LogonProperties.Lookup("Connection String")}");
                     }
                 }
-                foreach (var parameter in report.ParameterFields)
+                foreach (ParameterField parameter in report.ParameterFields)
                 {
-                    Console.WriteLine($"Parameter {parameter.Name}: {string.Join(", ", parameter.CurrentValues)}");
+                    Console.WriteLine($"Parameter {parameter.Name}: {string.Join(", ", parameter.CurrentValues.Cast<object>())}");
                 }
             }
         }
