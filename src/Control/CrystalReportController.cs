@@ -105,13 +105,13 @@ namespace Elderix.Crystal.Control
 				var formulaText = theFormula?.Text;
 				if (formulaText != null)
 				{
-					var result1 = ReplaceTranslationKeyword("#", formulaText, allKeyWordsAndTranslations, languageCode);
+					var result1 = ReplaceTranslationKeyword(B1TranslationKeywordPrefix, formulaText, allKeyWordsAndTranslations, languageCode);
 					if (formulaText != result1)
 					{
 						theFormula.Text = result1;
 					}
 
-					var result = ReplaceTranslationKeyword("$", result1, allKeyWordsAndTranslations, languageCode);
+					var result = ReplaceTranslationKeyword(DynamicSyntaxKeywordPrefix, result1, allKeyWordsAndTranslations, languageCode);
 					if (formulaText != result)
 					{
 						theFormula.Text = result;
@@ -126,13 +126,13 @@ namespace Elderix.Crystal.Control
 				var reportText = (reportObject as TextObject)?.Text;
 				if (reportText != null)
 				{
-					var result = ReplaceTranslationKeyword("#", reportText, allKeyWordsAndTranslations, languageCode);
+					var result = ReplaceTranslationKeyword(B1TranslationKeywordPrefix, reportText, allKeyWordsAndTranslations, languageCode);
 					if (reportText != result)
 					{
 						((TextObject)reportObject).Text = result;
 					}
 
-					var result2 = ReplaceTranslationKeyword("$", result, allKeyWordsAndTranslations, languageCode);
+					var result2 = ReplaceTranslationKeyword(DynamicSyntaxKeywordPrefix, result, allKeyWordsAndTranslations, languageCode);
 					if (reportText != result2)
 					{
 						((TextObject)reportObject).Text = result2;
@@ -533,7 +533,7 @@ namespace Elderix.Crystal.Control
 
 			var attribs = new DbConnectionAttributes();
 
-			var collection = (System.Collections.ArrayList)attribs.Collection;
+			var collection = attribs.Collection;
 			collection.Add(new NameValuePair2("Provider", "SQLOLEDB"));
 			collection.Add(!string.IsNullOrEmpty(autoTranslate) ? new NameValuePair2("Auto Translate", autoTranslate) : new NameValuePair2("Auto Translate", "-1"));
 			collection.Add(!string.IsNullOrEmpty(connectTimeout) ? new NameValuePair2("Connect Timeout", connectTimeout) : new NameValuePair2("Connect Timeout", "15"));
@@ -741,7 +741,7 @@ namespace Elderix.Crystal.Control
 				var logonProperties = (DbConnectionAttributes)attributes.Collection.LookupNameValuePair("QE_LogonProperties").Value;
 				if (logonProperties != null && logonProperties.Collection.ContainsKey("Connection String"))
 				{
-					var connectionString = ((logonProperties).Collection.Lookup("Connection String")).ToString();
+					var connectionString = logonProperties.Collection.Lookup("Connection String").ToString();
 
 					// implemented a regex to get the driver from the connection string
 					var regex = new Regex("DRIVER=\\{[B]?[1]?[a-zA-Z]*[0-9]*\\}");
