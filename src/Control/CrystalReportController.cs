@@ -51,10 +51,10 @@ namespace Elderix.Crystal.Control
 			{
 				foreach (FormulaFieldDefinition theFormulaSubreport in subReport.DataDefinition.FormulaFields)
 				{
-					var formulaText2 = theFormulaSubreport?.Text;
-					if (formulaText2 == null) continue;
-					foundKeyWords.AddRange(FindKeywords(B1TranslationKeywordPrefix, formulaText2));
-					foundKeyWords.AddRange(FindKeywords(DynamicSyntaxKeywordPrefix, formulaText2));
+					var formulaText = theFormulaSubreport?.Text;
+					if (formulaText == null) continue;
+					foundKeyWords.AddRange(FindKeywords(B1TranslationKeywordPrefix, formulaText));
+					foundKeyWords.AddRange(FindKeywords(DynamicSyntaxKeywordPrefix, formulaText));
 				}
 			}
 
@@ -83,7 +83,7 @@ namespace Elderix.Crystal.Control
 			{
 				langCode = languageCode.Value;
 			}
-			string item = textToCheck;
+			string translatedText = textToCheck;
 			foreach (Match match in Regex.Matches(textToCheck, tranWord))
 			{
 				CrystalTranslationModel theResult = allKeyWordsAndTranslations.SingleOrDefault(x => x.Keyword.ToUpperInvariant() == match.Value.ToUpperInvariant());
@@ -93,9 +93,9 @@ namespace Elderix.Crystal.Control
 				}
 				var theLine = theResult.Lines.SingleOrDefault(x => x.LanguageCode == langCode)?.Translation;
 				string newText = !string.IsNullOrEmpty(theLine?.Trim()) ? theLine : theResult.DefaultTranslation;
-				item = item.Replace(match.Value, newText);
+				translatedText = translatedText.Replace(match.Value, newText);
 			}
-			return item;
+			return translatedText;
 		}
 
 		private static void ReplaceCrystalText(ReportDocument reportDocument, List<CrystalTranslationModel> allKeyWordsAndTranslations, int? languageCode)
@@ -105,16 +105,16 @@ namespace Elderix.Crystal.Control
 				var formulaText = theFormula?.Text;
 				if (formulaText != null)
 				{
-					var result1 = ReplaceTranslationKeyword(B1TranslationKeywordPrefix, formulaText, allKeyWordsAndTranslations, languageCode);
-					if (formulaText != result1)
+					var b1TranslatedText = ReplaceTranslationKeyword(B1TranslationKeywordPrefix, formulaText, allKeyWordsAndTranslations, languageCode);
+					if (formulaText != b1TranslatedText)
 					{
-						theFormula.Text = result1;
+						theFormula.Text = b1TranslatedText;
 					}
 
-					var result = ReplaceTranslationKeyword(DynamicSyntaxKeywordPrefix, result1, allKeyWordsAndTranslations, languageCode);
-					if (formulaText != result)
+					var translatedText = ReplaceTranslationKeyword(DynamicSyntaxKeywordPrefix, b1TranslatedText, allKeyWordsAndTranslations, languageCode);
+					if (formulaText != translatedText)
 					{
-						theFormula.Text = result;
+						theFormula.Text = translatedText;
 					}
 				}
 			}
@@ -126,16 +126,16 @@ namespace Elderix.Crystal.Control
 				var reportText = (reportObject as TextObject)?.Text;
 				if (reportText != null)
 				{
-					var result = ReplaceTranslationKeyword(B1TranslationKeywordPrefix, reportText, allKeyWordsAndTranslations, languageCode);
-					if (reportText != result)
+					var b1TranslatedText = ReplaceTranslationKeyword(B1TranslationKeywordPrefix, reportText, allKeyWordsAndTranslations, languageCode);
+					if (reportText != b1TranslatedText)
 					{
-						((TextObject)reportObject).Text = result;
+						((TextObject)reportObject).Text = b1TranslatedText;
 					}
 
-					var result2 = ReplaceTranslationKeyword(DynamicSyntaxKeywordPrefix, result, allKeyWordsAndTranslations, languageCode);
-					if (reportText != result2)
+					var translatedText = ReplaceTranslationKeyword(DynamicSyntaxKeywordPrefix, b1TranslatedText, allKeyWordsAndTranslations, languageCode);
+					if (reportText != translatedText)
 					{
-						((TextObject)reportObject).Text = result2;
+						((TextObject)reportObject).Text = translatedText;
 					}
 				}
 			}
@@ -492,33 +492,33 @@ namespace Elderix.Crystal.Control
 			{
 				if (nameValue.Name.ToString() == "QE_LogonProperties")
 				{
-					foreach (NameValuePair2 nameValue2 in ((DbConnectionAttributes)nameValue.Value).Collection)
+					foreach (NameValuePair2 logonProperty in ((DbConnectionAttributes)nameValue.Value).Collection)
 					{
-						switch (nameValue2.Name.ToString())
+						switch (logonProperty.Name.ToString())
 						{
 							case "Provider":
-								nameValue2.Value = "SQLOLEDB";
+								logonProperty.Value = "SQLOLEDB";
 								break;
 							case "Auto Translate":
-								autoTranslate = nameValue2.Value.ToString();
+								autoTranslate = logonProperty.Value.ToString();
 								break;
 							case "Connect Timeout":
-								connectTimeout = nameValue2.Value.ToString();
+								connectTimeout = logonProperty.Value.ToString();
 								break;
 							case "General Timeout":
-								generalTimeout = nameValue2.Value.ToString();
+								generalTimeout = logonProperty.Value.ToString();
 								break;
 							case "Locale Identifier":
-								localeIdentifier = nameValue2.Value.ToString();
+								localeIdentifier = logonProperty.Value.ToString();
 								break;
 							case "Tag with column collation when possible":
-								useColumnCollation = nameValue2.Value.ToString();
+								useColumnCollation = logonProperty.Value.ToString();
 								break;
 							case "Use DSN Default Properties":
-								useDSNDefaultProperties = nameValue2.Value.ToString();
+								useDSNDefaultProperties = logonProperty.Value.ToString();
 								break;
 							case "Use Encryption for Data":
-								useEncryptionForData = nameValue2.Value.ToString();
+								useEncryptionForData = logonProperty.Value.ToString();
 								break;
 						}
 					}
