@@ -165,12 +165,12 @@ namespace Elderix.Crystal.Control
 			}
 
 			// If we have specified integrated security, remove username/password
-			if ((databaseUsername == null) | useIntegratedSecurity)
+			if (databaseUsername == null || useIntegratedSecurity)
 			{
 				databaseUsername = string.Empty;
 			}
 
-			if ((databasePassword == null) | useIntegratedSecurity)
+			if (databasePassword == null || useIntegratedSecurity)
 			{
 				databasePassword = string.Empty;
 			}
@@ -229,11 +229,11 @@ namespace Elderix.Crystal.Control
 			reportDocument.Refresh();
 
 			// If we have specified integrated security, remove username/password
-			if ((databaseUsername == null) | useIntegratedSecurity)
+			if (databaseUsername == null || useIntegratedSecurity)
 			{
 				databaseUsername = string.Empty;
 			}
-			if ((databasePassword == null) | useIntegratedSecurity)
+			if (databasePassword == null || useIntegratedSecurity)
 			{
 				databasePassword = string.Empty;
 			}
